@@ -41,11 +41,11 @@ public class InstallerTests : IDisposable
     [Fact]
     public void PackageWithoutNodeEndsInTheDownloadErrorAndLeavesNoNode()
     {
-        string package = Path.Combine(home, "package");
-        foreach (string file in Directory.GetFiles(Path.Combine(Repo, "stubs", "package"), "*", SearchOption.AllDirectories))
+        string stubPackage = Path.Combine(Repo, "stubs", "package"), package = Path.Combine(home, "package");
+        foreach (string file in Directory.GetFiles(stubPackage, "*", SearchOption.AllDirectories))
         {
             if (Path.GetFileName(file) == "node.exe") continue;
-            string copy = Path.Combine(package, Path.GetRelativePath(Path.Combine(Repo, "stubs", "package"), file));
+            string copy = Path.Combine(package, Path.GetRelativePath(stubPackage, file));
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             File.Copy(file, copy);
         }

@@ -61,7 +61,8 @@ public static class PasarInstaller
         {
             WebRequest request = base.GetWebRequest(address);
             // 180000 ms is 3 minutes. Timeout covers getting the response, and ReadWriteTimeout
-            // covers each stream read, which only HttpWebRequest exposes.
+            // covers each stream read, which only HttpWebRequest exposes; both only for
+            // synchronous requests.
             request.Timeout = 180000;
             HttpWebRequest http = request as HttpWebRequest;
             if (http != null) http.ReadWriteTimeout = 180000;
@@ -69,7 +70,8 @@ public static class PasarInstaller
         }
     }
 
-    private static string Quote(string value) { return "\"" + value + "\""; }
+    // Trailing backslashes are doubled, so they do not escape the closing quote.
+    private static string Quote(string value) { return "\"" + value + new string('\\', value.Length-value.TrimEnd('\\').Length) + "\""; }
 
     private static void Install(string testRoot, Action<string> report)
     {
@@ -77,87 +79,98 @@ public static class PasarInstaller
         // earlier run.
         string work = Path.Combine(Path.GetTempPath(), "PasAR-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
-        string zip = Path.Combine(work, "PasAR.zip");
-        using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("PasAR.Package"))
-        using (FileStream output = File.Create(zip))
+        try
         {
-            if (resource == null) throw new InvalidOperationException("Falta el paquete de PasAR. Descarga de nuevo el instalador.");
-            resource.CopyTo(output);
-        }
-        string extract = Path.Combine(work, "archivos");
-        ZipFile.ExtractToDirectory(zip, extract);
-
-        string node = Path.Combine(extract, "PasAR-Windows", "runtime", "node.exe");
-        if (!File.Exists(node))
-        {
-            if (report != null) report("Preparando PasAR…\nLa primera instalación necesita Internet.");
-            Directory.CreateDirectory(Path.GetDirectoryName(node));
-            // TLS 1.2 is not enabled by default on .NET Framework 4.5. This setting is
-            // process-wide.
-            ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
-            try
+            string zip = Path.Combine(work, "PasAR.zip");
+            using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("PasAR.Package"))
+            using (FileStream output = File.Create(zip))
             {
-                using (var client = new DownloadClient())
+                if (resource == null) throw new InvalidOperationException("Falta el paquete de PasAR. Descarga de nuevo el instalador.");
+                resource.CopyTo(output);
+            }
+            string extract = Path.Combine(work, "archivos");
+            ZipFile.ExtractToDirectory(zip, extract);
+
+            string node = Path.Combine(extract, "PasAR-Windows", "runtime", "node.exe");
+            if (!File.Exists(node))
+            {
+                if (report != null) report("Preparando PasAR…\nLa primera instalación necesita Internet.");
+                Directory.CreateDirectory(Path.GetDirectoryName(node));
+                // TLS 1.2 is not enabled by default on .NET Framework 4.5. This setting is
+                // process-wide.
+                ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
+                try
                 {
-                    client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
+                    using (var client = new DownloadClient())
                     {
-                        if (report != null) report("Preparando PasAR… " + e.ProgressPercentage + "%\nNo cierres esta ventana.");
-                    };
-                    client.DownloadFileTaskAsync(new Uri("https://nodejs.org/dist/v24.19.0/win-x64/node.exe"), node)
-                        .GetAwaiter().GetResult();
+                        client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
+                        {
+                            if (report != null) report("Preparando PasAR… " + e.ProgressPercentage + "%\nNo cierres esta ventana.");
+                        };
+                        // Timeout and ReadWriteTimeout do not apply to asynchronous requests, so the
+                        // download is cancelled here once 180000 ms pass without progress.
+                        int last=Environment.TickCount;
+                        client.DownloadProgressChanged += delegate { last=Environment.TickCount; };
+                        Task download=client.DownloadFileTaskAsync(new Uri("https://nodejs.org/dist/v24.19.0/win-x64/node.exe"), node);
+                        while (Task.WaitAny(new Task[]{download}, 1000) < 0)
+                            if (Environment.TickCount-last > 180000) client.CancelAsync();
+                        download.GetAwaiter().GetResult();
+                    }
+                    using (var sha=SHA256.Create())
+                    using (var file=File.OpenRead(node))
+                    {
+                        // BitConverter gives "AB-CD-…". Dropping dashes and lowercasing matches the
+                        // form of the expected digest.
+                        string hash=BitConverter.ToString(sha.ComputeHash(file)).Replace("-","").ToLowerInvariant();
+                        if (hash!="3602f2bb1a10f2cbab4c36886218a33c1ab3db87290e73b033c46c77147d0237")
+                            throw new InvalidOperationException("La descarga no supera la comprobación de integridad.");
+                    }
                 }
-                using (var sha=SHA256.Create())
-                using (var file=File.OpenRead(node))
+                catch (Exception error)
                 {
-                    // BitConverter gives "AB-CD-…". Dropping dashes and lowercasing matches the
-                    // form of the expected digest.
-                    string hash=BitConverter.ToString(sha.ComputeHash(file)).Replace("-","").ToLowerInvariant();
-                    if (hash!="3602f2bb1a10f2cbab4c36886218a33c1ab3db87290e73b033c46c77147d0237")
-                        throw new InvalidOperationException("La descarga no supera la comprobación de integridad.");
+                    // A partial or mismatched node.exe is removed, so the File.Exists check on the
+                    // next run triggers a fresh download.
+                    try { File.Delete(node); } catch {}
+                    throw new InvalidOperationException("No se pudo descargar un componente de PasAR. Comprueba Internet y vuelve a abrir el instalador. "+error.Message);
                 }
             }
-            catch (Exception error)
+
+            if (report != null) report("Instalando PasAR…\nEl panel con el QR se abrirá al terminar.");
+            string installer = Path.Combine(extract, "PasAR-Windows", "native", "windows", "install.ps1");
+            var start = new ProcessStartInfo
             {
-                // A partial or mismatched node.exe is removed, so the File.Exists check on the
-                // next run triggers a fresh download.
-                try { File.Delete(node); } catch {}
-                throw new InvalidOperationException("No se pudo descargar un componente de PasAR. Comprueba Internet y vuelve a abrir el instalador. "+error.Message);
+                FileName=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
+                                      "WindowsPowerShell", "v1.0", "powershell.exe"),
+                Arguments="-NoProfile -ExecutionPolicy Bypass -File " + Quote(installer),
+                UseShellExecute=false, CreateNoWindow=true, RedirectStandardOutput=true, RedirectStandardError=true
+            };
+            if (testRoot != null)
+            {
+                Directory.CreateDirectory(testRoot);
+                // The root is made absolute here, resolved against this process's current directory.
+                start.Arguments += " -InstallationRoot " + Quote(Path.GetFullPath(testRoot)) + " -NoShortcuts -NoLaunch";
+            }
+            using (Process process=Process.Start(start))
+            {
+                // Both pipes are drained asynchronously before WaitForExit, because a child that fills
+                // an unread stdout or stderr buffer blocks and WaitForExit would never return.
+                Task<string> output=process.StandardOutput.ReadToEndAsync();
+                Task<string> error=process.StandardError.ReadToEndAsync();
+                process.WaitForExit();
+                Task.WaitAll(output,error);
+                if (process.ExitCode!=0) throw new InvalidOperationException(output.Result+"\n"+error.Result);
             }
         }
-
-        if (report != null) report("Instalando PasAR…\nEl panel con el QR se abrirá al terminar.");
-        string installer = Path.Combine(extract, "PasAR-Windows", "native", "windows", "install.ps1");
-        var start = new ProcessStartInfo
+        finally
         {
-            FileName=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
-                                  "WindowsPowerShell", "v1.0", "powershell.exe"),
-            Arguments="-NoProfile -ExecutionPolicy Bypass -File " + Quote(installer),
-            UseShellExecute=false, CreateNoWindow=true, RedirectStandardOutput=true, RedirectStandardError=true
-        };
-        if (testRoot != null)
-        {
-            Directory.CreateDirectory(testRoot);
-            // The root is made absolute here, resolved against this process's current directory.
-            start.Arguments += " -InstallationRoot " + Quote(Path.GetFullPath(testRoot)) + " -NoShortcuts -NoLaunch";
-        }
-        using (Process process=Process.Start(start))
-        {
-            // Both pipes are drained asynchronously before WaitForExit, because a child that fills
-            // an unread stdout or stderr buffer blocks and WaitForExit would never return.
-            Task<string> output=process.StandardOutput.ReadToEndAsync();
-            Task<string> error=process.StandardError.ReadToEndAsync();
-            process.WaitForExit();
-            Task.WaitAll(output,error);
-            if (process.ExitCode!=0) throw new InvalidOperationException(output.Result+"\n"+error.Result);
-        }
-
-        // The recursive delete runs only when work sits directly in the temp folder and keeps its
-        // "PasAR-" name. TrimEnd makes "C:\Temp\" and "C:\Temp" compare equal.
-        string parent=Path.GetDirectoryName(Path.GetFullPath(work)).TrimEnd(Path.DirectorySeparatorChar);
-        string temp=Path.GetFullPath(Path.GetTempPath()).TrimEnd(Path.DirectorySeparatorChar);
-        if (parent.Equals(temp,StringComparison.OrdinalIgnoreCase) && Path.GetFileName(work).StartsWith("PasAR-"))
-        {
-            try { Directory.Delete(work,true); } catch {}
+            // The recursive delete runs only when work sits directly in the temp folder and keeps its
+            // "PasAR-" name. TrimEnd makes "C:\Temp\" and "C:\Temp" compare equal.
+            string parent=Path.GetDirectoryName(Path.GetFullPath(work)).TrimEnd(Path.DirectorySeparatorChar);
+            string temp=Path.GetFullPath(Path.GetTempPath()).TrimEnd(Path.DirectorySeparatorChar);
+            if (parent.Equals(temp,StringComparison.OrdinalIgnoreCase) && Path.GetFileName(work).StartsWith("PasAR-"))
+            {
+                try { Directory.Delete(work,true); } catch {}
+            }
         }
     }
 }

@@ -36,6 +36,10 @@ public class InstallerTests : IDisposable
         Assert.True(File.Exists(Path.Combine(root, "native", "windows", "install.ps1")));
         Assert.True(File.Exists(Path.Combine(root, "runtime", "node.exe")));
         Assert.Empty(Directory.GetDirectories(Temp, "PasAR-*"));
+        // A root given with a trailing backslash still ends its argument; pwsh takes it for a separator.
+        string other = Path.Combine(home, "other");
+        Assert.Equal(0, Run(Start("mono", $"\"{Installer}\" --test-root \"{other}\\\\\"")));
+        Assert.True(File.Exists(Path.Combine(other, "native", "windows", "install.ps1")));
     }
 
     [Fact]

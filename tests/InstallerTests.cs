@@ -67,7 +67,7 @@ public class InstallerTests : IDisposable
         string script = Path.Combine(home, ".local", "share", "PasAR", "native", "windows", "install.ps1");
         using Process process = Start("mono", $"\"{Installer}\"");
         for (int i = 0; i < 240 && !File.Exists(script); i++) Thread.Sleep(500);
-        Process.GetProcessById(process.Id).Kill();
+        process.Kill();
         Assert.True(File.Exists(script));
     }
 }

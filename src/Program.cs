@@ -103,14 +103,14 @@ public static class PasarInstaller
                 {
                     using (var client = new DownloadClient())
                     {
-                        client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
-                        {
-                            if (report != null) report("Preparando PasAR… " + e.ProgressPercentage + "%\nNo cierres esta ventana.");
-                        };
                         // Timeout and ReadWriteTimeout do not apply to asynchronous requests, so the
                         // download is cancelled here once 180000 ms pass without progress.
                         int last=Environment.TickCount;
-                        client.DownloadProgressChanged += delegate { last=Environment.TickCount; };
+                        client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
+                        {
+                            last=Environment.TickCount;
+                            if (report != null) report("Preparando PasAR… " + e.ProgressPercentage + "%\nNo cierres esta ventana.");
+                        };
                         Task download=client.DownloadFileTaskAsync(new Uri("https://nodejs.org/dist/v24.19.0/win-x64/node.exe"), node);
                         while (Task.WaitAny(new Task[]{download}, 1000) < 0)
                             if (Environment.TickCount-last > 180000) client.CancelAsync();
